@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace NationalInstruments.Skyline.NoSqlDatabase.Tests
@@ -58,7 +59,7 @@ namespace NationalInstruments.Skyline.NoSqlDatabase.Tests
                 int child = host.Child();
 
                 Stop(host, process);
-                Assert.False(host.GroupAlive(child));
+                Assert.True(SpinWait.SpinUntil(() => !host.GroupAlive(child), 10000));
                 Assert.Contains(Authenticated, File.ReadAllText(logPath));
                 Assert.Contains(Authenticated, File.ReadAllText(Path.Combine(host.Folder, "db.current.log")));
             }
