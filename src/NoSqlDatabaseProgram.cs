@@ -137,7 +137,7 @@ namespace NationalInstruments.Skyline.NoSqlDatabase
                         System.Globalization.CultureInfo
                             .InvariantCulture));
                 sb.AppendLine(
-                    _service.ServiceName + " " + _service.InstanceName);
+                    _service?.ServiceName + " " + _service?.InstanceName);
                 sb.AppendLine(ex.ToString());
                 sb.AppendLine(
                     "=================================================");

@@ -222,10 +222,10 @@ namespace NationalInstruments.Skyline.NoSqlDatabase
 
         private string BuildLaunchMongoCmd()
         {
-            // /K wraps the whole command in an extra pair of quotes that is closed at the end of
+            // /C wraps the whole command in an extra pair of quotes that is closed at the end of
             // the rotatelogs part, so the quoted executable path survives cmd.exe's quote
             // stripping.
-            var cmd = "/K \"\""
+            var cmd = "/C \"\""
                 + NoSqlDatabaseProgram.FileName + "\"";
 
             if (NoSqlDatabaseProgram.Arguments != null)

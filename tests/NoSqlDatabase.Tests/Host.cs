@@ -105,6 +105,11 @@ namespace NationalInstruments.Skyline.NoSqlDatabase.Tests
             return child;
         }
 
+        /// <summary>
+        /// The process id of the database that the program's child runs.
+        /// </summary>
+        public int Database(int child) => Processes().Single(p => p.Parent == child && File.ReadAllText($"/proc/{p.Id}/cmdline").StartsWith(Mongod)).Id;
+
         public bool GroupAlive(int group) => Processes().Any(p => p.Group == group && p.State != "Z");
 
         public void Dispose()

@@ -58,7 +58,9 @@ namespace NationalInstruments.Skyline.NoSqlDatabase.Tests
                 host.WaitFor(Running);
                 int child = host.Child();
 
+                var watch = Stopwatch.StartNew();
                 Stop(host, process);
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), "stopping took " + watch.Elapsed);
                 Assert.True(SpinWait.SpinUntil(() => !host.GroupAlive(child), 10000));
                 Assert.Contains(Authenticated, File.ReadAllText(logPath));
                 Assert.Contains(Authenticated, File.ReadAllText(Path.Combine(host.Folder, "db.current.log")));
@@ -78,6 +80,14 @@ namespace NationalInstruments.Skyline.NoSqlDatabase.Tests
                 string log = Path.Combine(host.Shared, "Skyline", "NoSqlDatabase", "log");
                 Assert.Contains(Authenticated, File.ReadAllText(Path.Combine(log, "log.txt")));
                 Assert.Contains(Authenticated, File.ReadAllText(Path.Combine(log, "log.current.txt")));
+            }
+
+            using (var host = new Host(Settings))
+            {
+                host.Start("--path=" + Host.Mongod, "--args=" + host.MongodArgs);
+                host.WaitFor(Running);
+                host.Signal(host.Database(host.Child()), Host.SigTerm);
+                Assert.Equal(0, host.Exit());
             }
         }
 
