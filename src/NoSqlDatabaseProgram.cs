@@ -37,20 +37,20 @@ namespace NationalInstruments.Skyline.NoSqlDatabase
             // harmless.
             SystemControl.RegisterShutdownAction(prog.Stop);
 
-            bool f;
-            using (var e = new ManualResetEvent(false))
+            bool started;
+            using (var stopEvent = new ManualResetEvent(false))
             {
                 prog.ParseArgs(args);
 
-                f = prog.Start(e);
+                started = prog.Start(stopEvent);
 
                 // Blocks the main thread until the service signals the event it was given.
-                e.WaitOne();
+                stopEvent.WaitOne();
             }
 
             Console.WriteLine("done");
             SystemControl.Shutdown();
-            return f ? 0 : -1;
+            return started ? 0 : -1;
         }
 
         [SuppressMessage(
@@ -105,7 +105,7 @@ namespace NationalInstruments.Skyline.NoSqlDatabase
         private bool Start(ManualResetEvent stopEvent)
         {
             AddService(new NoSqlDatabaseService(
-                "NoSqlDatabase",
+                NoSqlDatabaseService.Name,
                 stopEvent));
 
             return true;
@@ -145,8 +145,6 @@ namespace NationalInstruments.Skyline.NoSqlDatabase
                 byte[] buf = Encoding.UTF8.GetBytes(sb.ToString());
                 log.Write(buf, 0, buf.Length);
             }
-
-            Environment.GetEnvironmentVariable("DEBUG");
         }
 
         private void AddService(ManagedServiceBase service)
