@@ -41,13 +41,11 @@ namespace NationalInstruments.Skyline.NoSqlDatabase
 
         private static ManagedServiceBuilder GetServiceBuilder(string serviceName)
         {
-            var builder = new ManagedServiceBuilder(serviceName)
+            return new ManagedServiceBuilder(serviceName)
             {
                 NoConfigurationRequest = false,
                 ConfigurationSections = new List<string> { Name }
             };
-
-            return builder;
         }
 
         public NoSqlDatabaseService(string serviceName, ManualResetEvent shutdownEvent) : base(GetServiceBuilder(serviceName), shutdownEvent)
@@ -88,7 +86,7 @@ namespace NationalInstruments.Skyline.NoSqlDatabase
             var isExternal = ConfigurationManagerService.GetValue(
                 section,
                 "Mongo.IsExternal",
-                (string)null);
+                null);
 
             // Only an explicit "true", case-insensitive, skips launching; a missing or other value
             // starts the local database.
@@ -116,18 +114,16 @@ namespace NationalInstruments.Skyline.NoSqlDatabase
         /// <returns>Error if connection fails, else null.</returns>
         private Error TestDatabaseConnection(IMongoDatabase database)
         {
-            int i;
-            for (i = 0; i < NumberOfDatabaseConnectionRetries; i++)
+            for (int i = 0; i < NumberOfDatabaseConnectionRetries; i++)
             {
                 try
                 {
                     var result = database.RunCommand<MongoDB.Bson.BsonDocument>(
                         new MongoDB.Bson.BsonDocument("ping", 1));
 
-                    MongoDB.Bson.BsonValue ok;
                     // A reply without ok equal to 1 fails at once with no retry, because only
                     // timeouts are treated as the database still starting.
-                    if (!result.TryGetValue("ok", out ok) || ok != 1)
+                    if (!result.TryGetValue("ok", out MongoDB.Bson.BsonValue ok) || ok != 1)
                     {
                         TraceLogger.Error(string.Format("Unable to authenticate connection to Mongo database. Please check NoSqlDatabase.json in Config directory: ping returned {0}", result));
                         return new Error(ErrorCodes.InvalidConfiguration);
@@ -142,7 +138,6 @@ namespace NationalInstruments.Skyline.NoSqlDatabase
                     TraceLogger.Error(i < NumberOfDatabaseConnectionRetries - 1
                         ? "Unable to authenticate connection to Mongo database. Retrying."
                         : string.Format("Unable to authenticate connection to Mongo database. Please check NoSqlDatabase.json in Config directory: {0}", ex));
-                    continue;
                 }
             }
 
